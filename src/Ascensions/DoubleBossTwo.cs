@@ -1,0 +1,14 @@
+using System.Runtime.CompilerServices;
+using MegaCrit.Sts2.Core.Entities.Ascension;
+
+namespace WelteVik.WelteVikCode.Ascensions;
+
+/// <summary>
+/// The 16 here repeats the cast on Ascension, and the two are edited separately.
+/// </summary>
+[Ascension(16)]
+internal static class DoubleBossTwo
+{
+    internal const int Level = (int)Ascension;
+    internal const AscensionLevel Ascension = (AscensionLevel)16;
+}

@@ -1,0 +1,25 @@
+using System.Linq;
+
+namespace WelteVik.WelteVikCode.Ascensions;
+
+[HarmonyLib.HarmonyPatch(typeof(MegaCrit.Sts2.Core.Models.ActModel), nameof(MegaCrit.Sts2.Core.Models.ActModel.GenerateRooms),
+    new[] { typeof(MegaCrit.Sts2.Core.Random.Rng), typeof(MegaCrit.Sts2.Core.Unlocks.UnlockState), typeof(bool), typeof(bool) })]
+static class DoubleBossTwoRoomsPatch
+{
+    [HarmonyLib.HarmonyPostfix]
+    static void AddSecondBossToActTwo(
+        MegaCrit.Sts2.Core.Models.ActModel __instance,
+        MegaCrit.Sts2.Core.Random.Rng rng)
+    {
+        // Acts only on the second act, and never when a second boss is already set.
+        if (__instance.Index != 1 || __instance.HasSecondBoss) return;
+
+        var manager = MegaCrit.Sts2.Core.Runs.RunManager.Instance.AscensionManager;
+        if (manager is null || !manager.HasLevel((MegaCrit.Sts2.Core.Entities.Ascension.AscensionLevel)16)) return;
+
+        // Picks a boss other than the primary one, using the act's generation RNG, and only at
+        // ascension 16.
+        var second = rng.NextItem(__instance.AllBossEncounters.Where(e => e.Id != __instance.BossEncounter.Id));
+        if (second is not null) __instance.SetSecondBossEncounter(second);
+    }
+}
