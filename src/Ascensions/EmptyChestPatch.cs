@@ -12,9 +12,8 @@ static class EmptyChestPatch
         if (!__result || !MegaCrit.Sts2.Core.Helpers.AscensionHelper.HasAscension(
                 (MegaCrit.Sts2.Core.Entities.Ascension.AscensionLevel)15)) return;
 
-        // Counts treasure rooms across every act of the history, so the count never resets.
-        var chestsSinceLastBossRelic = runState.MapPointHistory
-            .SelectMany(act => act)
+        // Counts treasure rooms in the current act's history only, so the count resets with each act.
+        var chestsSinceLastBossRelic = runState.MapPointHistory[runState.CurrentActIndex]
             .SelectMany(point => point.Rooms)
             .Count(room => room.RoomType == MegaCrit.Sts2.Core.Rooms.RoomType.Treasure);
 

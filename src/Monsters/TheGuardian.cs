@@ -121,8 +121,8 @@ public class TheGuardian : WelteVikMonster
 
     private async Task VentSteamMove(IReadOnlyList<Creature> targets)
     {
-        await PowerCmd.Apply<WeakPower>(new ThrowingPlayerChoiceContext(), targets, -VentSteamAmount, Creature, null);
-        await PowerCmd.Apply<VulnerablePower>(new ThrowingPlayerChoiceContext(), targets, -VentSteamAmount, Creature, null);
+        await PowerCmd.Apply<WeakPower>(new ThrowingPlayerChoiceContext(), targets, VentSteamAmount, Creature, null);
+        await PowerCmd.Apply<VulnerablePower>(new ThrowingPlayerChoiceContext(), targets, VentSteamAmount, Creature, null);
     }
 
     private async Task WhirlwindMove(IReadOnlyList<Creature> targets)

@@ -1,3 +1,7 @@
+using BaseLib.Utils;
+using MegaCrit.Sts2.Core.Entities.Relics;
+using MegaCrit.Sts2.Core.GameActions.Multiplayer;
+using MegaCrit.Sts2.Core.Models.RelicPools;
 using HarmonyLib;
 using MegaCrit.Sts2.Core.Combat;
 using MegaCrit.Sts2.Core.Commands.Builders;
@@ -5,6 +9,46 @@ using MegaCrit.Sts2.Core.Entities.Creatures;
 using MegaCrit.Sts2.Core.Models;
 
 namespace WelteVik.WelteVikCode.Relics;
+
+/// Kappa's relic: until the first enemy of a combat dies, single-enemy attacks and powers from cards reach every enemy.
+[Pool(typeof(SharedRelicPool))]
+public sealed class FirstBlood : WelteVikRelic
+{
+    private bool _redirecting;
+
+    public override RelicRarity Rarity => RelicRarity.Token;
+
+    public bool Redirecting
+    {
+        get => _redirecting;
+        private set
+        {
+            AssertMutable();
+            _redirecting = value;
+        }
+    }
+
+    public override Task BeforeCombatStart()
+    {
+        Redirecting = true;
+        return Task.CompletedTask;
+    }
+
+    public override Task AfterDeath(PlayerChoiceContext choiceContext, Creature creature, CardModel? source, bool wasRemovalPrevented, float deathAnimLength)
+    {
+        // The first enemy death ends the spreading for the rest of the combat.
+        if (Redirecting && creature.Side == CombatSide.Enemy)
+        {
+            Flash();
+            Redirecting = false;
+        }
+        return Task.CompletedTask;
+    }
+}
+
+/// <summary>
+/// Patches the single chokepoint every attack card calls to hit an enemy.
+/// </summary>
 
 /// <summary>
 /// Patches the single chokepoint every attack card calls to hit an enemy.

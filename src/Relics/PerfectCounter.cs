@@ -23,10 +23,10 @@ public sealed class PerfectCounter : WelteVikRelic
         Creature? dealer,
         MegaCrit.Sts2.Core.Models.CardModel? cardSource)
     {
-        // Only hits with a dealer trigger, and only powered attacks or Omnislice.
-        if (dealer == null || (!props.IsPoweredAttack() && cardSource is not Omnislice)) return;
-        // An enemy hit triggers only when the owner's block equals the incoming amount exactly;
-        // non-enemy dealers skip this check. Block is read before the hit lands.
+        // Only hits on the owner with a dealer trigger, and only powered attacks or Omnislice.
+        if (dealer == null || target != Owner.Creature || (!props.IsPoweredAttack() && cardSource is not Omnislice)) return;
+        // An enemy hit on the owner triggers only when the owner's block equals the incoming amount
+        // exactly; non-enemy dealers skip this check. Block is read before the hit lands.
         if (Owner.Creature.Block != amount && dealer.IsEnemy) return;
 
         Flash();
