@@ -824,7 +824,7 @@ namespace MegaCrit.Sts2.Core.MonsterMoves.MonsterMoveStateMachine
             public string Id => id;
         }
 
-        public new class MoveState(string id, Func<IReadOnlyList<Creature>, Task> move, AbstractIntent intent)
+        public class MoveState(string id, Func<IReadOnlyList<Creature>, Task> move, AbstractIntent intent)
             : global::MegaCrit.Sts2.Core.MonsterMoves.MonsterMoveStateMachine.MoveState(id)
         {
             public AbstractIntent Intent => intent;

@@ -54,12 +54,20 @@ namespace MegaCrit.Sts2.Core.Nodes
     {
         public const string SecondBossIcon = "res://scenes/ui/top_bar/second_boss_icon.tscn";
 
-        public static void Register() => ResourceLoader.Register(SecondBossIcon, new PackedScene(() =>
+        public static void Register()
         {
-            var icon = new TextureRect { Name = "SecondBossIcon" };
-            icon.AddChild(new TextureRect { Name = "Outline", UniqueNameInOwner = true });
-            return icon;
-        }));
+            ResourceLoader.Register(SecondBossIcon, new PackedScene(() =>
+            {
+                var icon = new TextureRect { Name = "SecondBossIcon" };
+                icon.AddChild(new TextureRect { Name = "Outline", UniqueNameInOwner = true });
+                return icon;
+            }));
+            // The game's own boss art, blank here.
+            foreach (var boss in ModelDb.AllEncounters.OfType<Models.Encounters.GameBoss>())
+            foreach (var path in new[] { ImageHelper.GetRoomIconPath(MapPointType.Boss, RoomType.Boss, boss.Id),
+                         ImageHelper.GetRoomIconOutlinePath(MapPointType.Boss, RoomType.Boss, boss.Id), boss.BossNodePath + ".png", boss.BossNodePath + "_outline.png" })
+                ResourceLoader.Register(path, new Texture2D());
+        }
     }
 
     /// The run's root node: its screen tracker, map screen, top bar boss icon.
@@ -228,6 +236,7 @@ namespace MegaCrit.Sts2.Core.Nodes.Screens.Map
             {
                 _animController.SetSkeletonDataRes(spine);
                 _usesSpine = true;
+                _material = _animController.GetNormalMaterial() as ShaderMaterial;
                 GetNode<Node2D>("%SpineSprite").Visible = true;
                 image.Visible = false;
             }
@@ -235,6 +244,11 @@ namespace MegaCrit.Sts2.Core.Nodes.Screens.Map
             {
                 image.Texture = PreloadManager.Cache.GetAsset<Texture2D>(encounter.BossNodePath + ".png");
                 _placeholderImage = image;
+                if (PreloadManager.Cache.ContainsKey(encounter.BossNodePath + "_outline.png"))
+                {
+                    _placeholderOutline = GetNode<TextureRect>("%PlaceholderOutline");
+                    _placeholderOutline.Texture = PreloadManager.Cache.GetTexture2D(encounter.BossNodePath + "_outline.png");
+                }
             }
             RefreshColorInstantly();
         }

@@ -136,16 +136,11 @@ namespace MegaCrit.Sts2.Core.Assets
     public class AssetCache
     {
         private readonly Dictionary<string, Resource> _assets = [];
-        private static readonly Logger _log = new("Preload");
-
         /// Loads each path that exists; images as textures, other files as plain resources.
         public void Preload(IEnumerable<string> paths)
         {
-            foreach (var path in paths.Where(p => !_assets.ContainsKey(p)))
-            {
-                if (!ResourceLoader.Exists(path)) _log.Info($"Not found, not preloaded: {path}");
-                else _assets[path] = path.EndsWith(".png") ? ResourceLoader.Load<Texture2D>(path) : ResourceLoader.Load<Resource>(path);
-            }
+            foreach (var path in paths.Where(p => !_assets.ContainsKey(p) && ResourceLoader.Exists(p)))
+                _assets[path] = path.EndsWith(".png") ? ResourceLoader.Load<Texture2D>(path) : ResourceLoader.Load<Resource>(path);
         }
 
         public bool ContainsKey(string path) => _assets.ContainsKey(path);
