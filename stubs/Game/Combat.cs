@@ -345,6 +345,13 @@ namespace MegaCrit.Sts2.Core.Combat
             await StartPlayerTurn();
         }
 
+        /// A new run leaves any unfinished combat of the last one behind.
+        internal void Reset()
+        {
+            State = null;
+            NCombatRoom.Close();
+        }
+
         private async Task StartPlayerTurn()
         {
             foreach (var player in State!.Players)

@@ -168,6 +168,8 @@ namespace MegaCrit.Sts2.Core.Models.Relics
     public class IronRing : RelicModel { public override RelicRarity Rarity => RelicRarity.Common; }
     public class OldCoin : RelicModel { public override RelicRarity Rarity => RelicRarity.Uncommon; }
     public class Lantern : RelicModel { public override RelicRarity Rarity => RelicRarity.Rare; }
+    public class Pendant : RelicModel { public override RelicRarity Rarity => RelicRarity.Common; }
+    public class Compass : RelicModel { public override RelicRarity Rarity => RelicRarity.Uncommon; }
 }
 
 namespace MegaCrit.Sts2.Core.Models.Orbs
@@ -187,8 +189,8 @@ namespace MegaCrit.Sts2.Core.Models.Monsters
 {
     public class Mite : MonsterModel
     {
-        public override int MinInitialHp => 8;
-        public override int MaxInitialHp => 12;
+        public override int MinInitialHp => 18;
+        public override int MaxInitialHp => 22;
         protected override int AttackDamage => 3;
     }
 
@@ -295,7 +297,7 @@ namespace MegaCrit.Sts2.Core.Models.RelicPools
 {
     public class SharedRelicPool : RelicPoolModel
     {
-        protected internal override IEnumerable<Type> GameModels => [typeof(IronRing), typeof(OldCoin), typeof(Lantern)];
+        protected internal override IEnumerable<Type> GameModels => [typeof(IronRing), typeof(OldCoin), typeof(Lantern), typeof(Pendant), typeof(Compass)];
     }
 }
 

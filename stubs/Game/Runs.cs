@@ -407,6 +407,7 @@ namespace MegaCrit.Sts2.Core.Runs
         private void Begin(RunState state, int ascension)
         {
             State = state;
+            CombatManager.Instance.Reset();
             AscensionManager = new AscensionManager(ascension);
             WinTime = 0;
             RewardsScreen = null;
