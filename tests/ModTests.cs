@@ -20,7 +20,26 @@ public class ModTests
         Assert.Contains(ModelDb.Relic<FirstBlood>(), ModelDb.Get<SharedRelicPool>().Models);
         Assert.Contains(ModelDb.Card<JohnnysAxe>(), ModelDb.Get<ColorlessCardPool>().Cards);
         Assert.Equal("WELTEVIK-JOHNNYS_AXE", ModelDb.Card<JohnnysAxe>().Id.Entry);
-        Assert.Contains("WelteVik", Harmony.GetPatchInfo(AccessTools.Method(typeof(AttackCommand), nameof(AttackCommand.Targeting)))!.Owners);
+    }
+
+    [Fact]
+    public void EveryPatchClassIsOnItsTarget()
+    {
+        _ = Game.Runs;
+        var patchClasses = typeof(JohnnysAxe).Assembly.GetTypes().Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0).ToList();
+        Assert.Equal(33, patchClasses.Count);
+        foreach (var type in patchClasses)
+        {
+            var target = HarmonyMethod.Merge(HarmonyMethodExtensions.GetFromType(type));
+            var method = target.methodType switch
+            {
+                MethodType.Getter => AccessTools.PropertyGetter(target.declaringType, target.methodName),
+                MethodType.Setter => AccessTools.PropertySetter(target.declaringType, target.methodName),
+                _ => AccessTools.Method(target.declaringType, target.methodName, target.argumentTypes),
+            };
+            var patches = Harmony.GetPatchInfo(method);
+            Assert.True(patches != null && patches.Prefixes.Concat(patches.Postfixes).Any(p => p.PatchMethod.DeclaringType == type), type.Name);
+        }
     }
 
     [Fact]
