@@ -104,7 +104,6 @@ public static class ResourceLoader
 public static class GD
 {
     public static T Load<T>(string path) where T : Resource, new() => ResourceLoader.Load<T>(path);
-    public static void Print(params object[] what) => Console.WriteLine(string.Concat(what));
 }
 
 public class Node
@@ -115,7 +114,6 @@ public class Node
     public StringName Name { get; set; }
     public bool UniqueNameInOwner { get; set; }
     public Node? Parent { get; private set; }
-    public bool QueuedForDeletion { get; private set; }
 
     public Node() => Name = GetType().Name;
 
@@ -141,7 +139,6 @@ public class Node
     /// Freed at once: the stand-in has no frames to wait for.
     public void QueueFree()
     {
-        QueuedForDeletion = true;
         Parent?.RemoveChild(this);
     }
 
