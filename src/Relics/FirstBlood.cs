@@ -49,10 +49,6 @@ public sealed class FirstBlood : WelteVikRelic
 /// <summary>
 /// Patches the single chokepoint every attack card calls to hit an enemy.
 /// </summary>
-
-/// <summary>
-/// Patches the single chokepoint every attack card calls to hit an enemy.
-/// </summary>
 [HarmonyPatch(typeof(AttackCommand), nameof(AttackCommand.Targeting))]
 static class FirstBloodTargetingPatch
 {
