@@ -128,8 +128,10 @@ namespace MegaCrit.Sts2.Core.Models
             if (model.GetType().GetConstructor(Type.EmptyTypes) != null) _byType[model.GetType()] = model;
         }
 
-        public static T Get<T>() where T : AbstractModel =>
-            _byType.TryGetValue(typeof(T), out var m) ? (T)m : throw new KeyNotFoundException($"{typeof(T).Name} is not registered");
+        public static T Get<T>() where T : AbstractModel => (T)Get(typeof(T));
+
+        public static AbstractModel Get(Type type) =>
+            _byType.TryGetValue(type, out var m) ? m : throw new KeyNotFoundException($"{type.Name} is not registered");
 
         public static T Card<T>() where T : CardModel => Get<T>();
         public static T Power<T>() where T : PowerModel => Get<T>();
@@ -159,7 +161,7 @@ namespace MegaCrit.Sts2.Core.Models
                 Register(new MegaCrit.Sts2.Core.Models.Encounters.GameBoss(entry));
             foreach (var pool in All.OfType<PoolModel>())
             foreach (var type in pool.GameModels)
-                pool.Add(_byType[type]);
+                pool.Add(Get(type));
             LocManager.LoadTables(Path.Combine(AppContext.BaseDirectory, "localization", "eng"));
             Nodes.GameScenes.Register();
         }
@@ -584,7 +586,7 @@ namespace MegaCrit.Sts2.Core.Models
 
         /// The act's own ancients, then every registered mod ancient valid for it.
         protected IEnumerable<AncientEventModel> UnlockedAncients() =>
-            Ancients.Select(t => (AncientEventModel)ModelDb.All.First(m => m.GetType() == t))
+            Ancients.Select(t => (AncientEventModel)ModelDb.Get(t))
                 .Concat(ModelDb.All.OfType<AncientEventModel>()
                     .Where(a => a.GetType().Assembly != typeof(ActModel).Assembly && a.IsValidForAct(this)));
 
@@ -648,7 +650,7 @@ namespace MegaCrit.Sts2.Core.Modding
                 var model = (AbstractModel)Activator.CreateInstance(type)!;
                 ModelDb.Register(model);
                 foreach (var pool in type.GetCustomAttributes<BaseLib.Utils.PoolAttribute>())
-                    ((PoolModel)ModelDb.All.First(m => m.GetType() == pool.PoolType)).Add(model);
+                    ((PoolModel)ModelDb.Get(pool.PoolType)).Add(model);
             }
             LocManager.LoadTables(ResourceLoader.Globalize($"res://{name}/localization/eng"));
             foreach (var type in assembly.GetTypes())

@@ -392,16 +392,23 @@ namespace MegaCrit.Sts2.Core.Runs
         {
             var rng = new RunRngSet(seed);
             ActModel first = rng.Acts.NextBool() ? ModelDb.Act<Overgrowth>() : ModelDb.Act<Underdocks>();
-            var state = new RunState(seed, ascension, [first.ToMutable(), ModelDb.Act<Hive>().ToMutable(), ModelDb.Act<Summit>().ToMutable()]);
-            var player = new Player(character, state);
-            state.PlayerList.Add(player);
+            var (state, player) = NewRun(seed, ascension, first, character);
             foreach (var type in character.StartingDeck)
-                player.Deck.AddInternal((CardModel)ModelDb.All.First(m => m.GetType() == type).MutableCopy(), silent: true);
+                player.Deck.AddInternal((CardModel)ModelDb.Get(type).MutableCopy(), silent: true);
             foreach (var card in player.Deck.Cards) card.Owner = player;
             Begin(state, ascension);
             AscensionManager!.ApplyEffectsTo(player);
             await EnterAct(0);
             return state;
+        }
+
+        /// A run's state with its three acts and its one player.
+        private static (RunState, Player) NewRun(uint seed, int ascension, ActModel first, CharacterModel character)
+        {
+            var state = new RunState(seed, ascension, [first.ToMutable(), ModelDb.Act<Hive>().ToMutable(), ModelDb.Act<Summit>().ToMutable()]);
+            var player = new Player(character, state);
+            state.PlayerList.Add(player);
+            return (state, player);
         }
 
         private void Begin(RunState state, int ascension)
@@ -561,9 +568,7 @@ namespace MegaCrit.Sts2.Core.Runs
             run = JsonSerializer.Deserialize<SerializableRun>(JsonSerializer.Serialize(run))!;
             var character = ModelDb.GetByIdOrNull<CharacterModel>(run.Character!)!;
             var first = ModelDb.GetByIdOrNull<ActModel>(run.FirstAct!)!;
-            var state = new RunState(run.Seed, run.Ascension, [first.ToMutable(), ModelDb.Act<Hive>().ToMutable(), ModelDb.Act<Summit>().ToMutable()]);
-            var player = new Player(character, state);
-            state.PlayerList.Add(player);
+            var (state, player) = NewRun(run.Seed, run.Ascension, first, character);
             player.Creature.SetMaxHpInternal(run.MaxHp);
             player.Creature.SetCurrentHpInternal(run.CurrentHp);
             foreach (var card in run.Deck.Select(CardModel.FromSerializable))
