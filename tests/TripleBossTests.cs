@@ -88,6 +88,12 @@ public class TripleBossTests
         var toFirst = screen.Paths[(new MapCoord(1, run.Map.GetRowCount() - 1), coords[0])];
         Assert.Equal(nodes[0].Position.X + (screen.PointNodes[new MapCoord(1, 6)].Position.X - nodes[0].Position.X) / 4, toFirst[2].Position.X);
         Assert.Equal((nodes[1].GetPath(), nodes[1].GetPath(), nodes[2].GetPath()), (nodes[0].FocusNeighborRight, nodes[2].FocusNeighborLeft, nodes[2].FocusNeighborRight));
+        Control Neighbour(Control node, NodePath? path) => node.GetNode<Control>(path!.ToString());
+        Assert.Equal(3, nodes.Select(n => n.GetPath()).Distinct().Count());
+        Assert.Equal(nodes[1], Neighbour(nodes[0], nodes[0].FocusNeighborRight));
+        Assert.Equal(nodes[2], Neighbour(nodes[1], nodes[1].FocusNeighborRight));
+        Assert.Equal(nodes[1], Neighbour(nodes[2], nodes[2].FocusNeighborLeft));
+        Assert.Equal(nodes[0], Neighbour(nodes[1], nodes[1].FocusNeighborLeft));
     }
 
     [Fact]
@@ -97,8 +103,8 @@ public class TripleBossTests
         var node = NRun.Instance!.MapScreen.PointNodes[TripleBossMap.Third(run.Map)!.coord];
         Assert.Equal(_guardianIcon, node.GetNode<TextureRect>("%PlaceholderImage").Texture!.ResourcePath);
         var outline = _guardianIcon.Replace(".png", "_outline.png");
-        Assert.False(PreloadManager.Cache.ContainsKey(outline));
-        Assert.Contains(Logger.Lines, l => l.Contains("not preloading") && l.Contains(outline));
+        Assert.Equal(outline, node.GetNode<TextureRect>("%PlaceholderOutline").Texture!.ResourcePath);
+        Assert.DoesNotContain(Logger.Lines, l => l.Contains("not preloading") && l.Contains(outline));
     }
 
     [Fact]

@@ -123,6 +123,9 @@ public class Node
     {
         child.Parent?.RemoveChild(child);
         child.Parent = this;
+        // A name that a sibling already has gets a number, as the engine does.
+        var name = child.Name.ToString();
+        for (var i = 2; _children.Any(c => c.Name == child.Name.ToString()); i++) child.Name = name + i;
         _children.Add(child);
         if (child._ready) return;
         child._ready = true;
@@ -147,6 +150,15 @@ public class Node
     public T? GetNodeOrNull<T>(string path) where T : class
     {
         Node? node = this;
+        // An absolute path starts at the tree's root, named after /root/.
+        if (path.StartsWith("/root/"))
+        {
+            while (node.Parent != null) node = node.Parent;
+            var parts = path[6..].Split('/', 2);
+            if (parts[0] != node.Name) return null;
+            if (parts.Length == 1) return node as T;
+            path = parts[1];
+        }
         foreach (var part in path.Split('/'))
             node = part.StartsWith('%') ? node?.Find(part[1..]) : node?._children.FirstOrDefault(c => c.Name == part);
         return node as T;
