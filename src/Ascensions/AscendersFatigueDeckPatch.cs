@@ -14,7 +14,7 @@ static class AscendersFatigueDeckPatch
         MegaCrit.Sts2.Core.Entities.Ascension.AscensionManager __instance,
         MegaCrit.Sts2.Core.Entities.Players.Player player)
     {
-        if (!__instance.HasLevel((MegaCrit.Sts2.Core.Entities.Ascension.AscensionLevel)11)) return;
+        if (!__instance.HasLevel(AscendersFatigue.Ascension)) return;
 
         // Copied to a list first, because removing from the deck while iterating it would break
         // the enumeration.

@@ -15,7 +15,7 @@ static class DoubleBossThreeRoomsPatch
         if (__instance.Index != 0 || __instance.HasSecondBoss) return;
 
         var manager = MegaCrit.Sts2.Core.Runs.RunManager.Instance.AscensionManager;
-        if (manager is null || !manager.HasLevel((MegaCrit.Sts2.Core.Entities.Ascension.AscensionLevel)17)) return;
+        if (manager is null || !manager.HasLevel(DoubleBossThree.Ascension)) return;
 
         // Draws from the act's generation RNG after the original rooms, and only at ascension 17.
         // Returns null when no other boss exists.

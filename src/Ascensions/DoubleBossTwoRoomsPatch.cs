@@ -15,7 +15,7 @@ static class DoubleBossTwoRoomsPatch
         if (__instance.Index != 1 || __instance.HasSecondBoss) return;
 
         var manager = MegaCrit.Sts2.Core.Runs.RunManager.Instance.AscensionManager;
-        if (manager is null || !manager.HasLevel((MegaCrit.Sts2.Core.Entities.Ascension.AscensionLevel)16)) return;
+        if (manager is null || !manager.HasLevel(DoubleBossTwo.Ascension)) return;
 
         // Picks a boss other than the primary one, using the act's generation RNG, and only at
         // ascension 16.

@@ -10,7 +10,7 @@ static class EmptyChestPatch
     {
         // Only turns an existing chest into an empty one. It never creates treasure.
         if (!__result || !MegaCrit.Sts2.Core.Helpers.AscensionHelper.HasAscension(
-                (MegaCrit.Sts2.Core.Entities.Ascension.AscensionLevel)15)) return;
+                EmptyChest.Ascension)) return;
 
         // Counts treasure rooms in the current act's history only, so the count resets with each act.
         var chestsSinceLastBossRelic = runState.MapPointHistory[runState.CurrentActIndex]

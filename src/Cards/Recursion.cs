@@ -37,5 +37,5 @@ public class Recursion : WelteVikCard
     /// <summary>
     /// Cost drops from 1 to 0.
     /// </summary>
-    protected override void OnUpgrade() => EnergyCost.UpgradeBy(-1);
+    protected override void OnUpgrade() => EnergyCost.UpgradeBy(-_energyUpgrade);
 }

@@ -93,10 +93,7 @@ public class TheHoodedMerchant : WelteVikEvent
 
         foreach (MegaCrit.Sts2.Core.Models.CardModel card in cards)
         {
-            // This uses a literal 1 rather than _enchantAmount. Both are 1 now, so changing the
-            // constant alone changes only what the selector and tooltip are given, not the amount
-            // applied.
-            CardCmd.Enchant<T>(card, 1);
+            CardCmd.Enchant<T>(card, _enchantAmount);
             CardCmd.Preview(card);
         }
     }
