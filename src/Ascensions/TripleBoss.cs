@@ -115,7 +115,7 @@ internal static class TripleBossNodePathPatch
 {
     // Only art that exists is queued for loading; missing art is logged instead.
     [HarmonyPrefix]
-    private static bool WithoutLoadingAnything(EncounterModel __instance, ref IEnumerable<string> __result)
+    private static bool OnlyExistingArt(EncounterModel __instance, ref IEnumerable<string> __result)
     {
         var path = __instance.BossNodePath;
         if (ResourceLoader.Exists(path))
@@ -123,9 +123,9 @@ internal static class TripleBossNodePathPatch
             __result = new[] { path };
             return false;
         }
-        var outline = new[] { path + ".png", path + "_outline.png" };
-        __result = outline.Where(p => ResourceLoader.Exists(p)).ToArray();
-        foreach (var missing in outline.Where(p => !ResourceLoader.Exists(p)))
+        var pngs = new[] { path + ".png", path + "_outline.png" };
+        __result = pngs.Where(p => ResourceLoader.Exists(p)).ToArray();
+        foreach (var missing in pngs.Where(p => !ResourceLoader.Exists(p)))
             MainFile.Logger.Info($"Boss node art missing, not preloading: {missing}");
         return false;
     }

@@ -147,9 +147,9 @@ internal static class TripleBossMap
             }
 
             var dict = _dictField(screen);
-            var points = map.SecondBossMapPoint;
+            var secondPoint = map.SecondBossMapPoint;
             if (!dict.TryGetValue(map.BossMapPoint.coord, out var first) ||
-                !dict.TryGetValue(points.coord, out var second) ||
+                !dict.TryGetValue(secondPoint.coord, out var second) ||
                 !dict.TryGetValue(third.coord, out var last))
             {
                 return;
@@ -179,11 +179,11 @@ internal static class TripleBossMap
 
             // Both boss-to-boss paths are discarded, then regenerated from the new positions by
             // the two redraws below.
-            DiscardPath(paths, map.BossMapPoint.coord, points.coord);
-            DiscardPath(paths, points.coord, third.coord);
+            DiscardPath(paths, map.BossMapPoint.coord, secondPoint.coord);
+            DiscardPath(paths, secondPoint.coord, third.coord);
 
             _drawPaths(screen, first, map.BossMapPoint);
-            _drawPaths(screen, second, points);
+            _drawPaths(screen, second, secondPoint);
 
             // Pointing Top back at each node itself keeps focus from leaving the boss row upwards.
             // Left and right step along the three bosses.

@@ -30,7 +30,7 @@ internal static class TripleBossTopBar
             // With no recorded run, any icon left from an earlier run is hidden.
             if (run is not { })
             {
-                Badge(main)?.SetVisible(false);
+                ThirdBossIcon(main)?.SetVisible(false);
                 return;
             }
 
@@ -42,7 +42,7 @@ internal static class TripleBossTopBar
                 : null;
             if (second == null || encounter == null)
             {
-                Badge(main)?.SetVisible(false);
+                ThirdBossIcon(main)?.SetVisible(false);
                 return;
             }
 
@@ -56,7 +56,7 @@ internal static class TripleBossTopBar
                 // just set.
                 main.Texture = PreloadManager.Cache.GetTexture2D(icon);
                 bar.GetNode<TextureRect>("Icon/Outline").Texture = PreloadManager.Cache.GetTexture2D(outline);
-                Badge(main)?.SetVisible(false);
+                ThirdBossIcon(main)?.SetVisible(false);
                 // The bar is forced visible because this also runs after OnRoomEntered, where the
                 // game updates the bar.
                 bar.Visible = true;
@@ -103,7 +103,7 @@ internal static class TripleBossTopBar
     /// <summary>
     /// The third boss icon under the badge, or null while it has not been created.
     /// </summary>
-    private static TextureRect? Badge(TextureRect main) =>
+    private static TextureRect? ThirdBossIcon(TextureRect main) =>
         SecondBadge(main)?.GetNodeOrNull<TextureRect>(_nodeName);
 }
 

@@ -112,14 +112,14 @@ public class Polymerization : WelteVikCard
 
     private static string DisplayName(MegaCrit.Sts2.Core.Saves.Runs.SerializableCard? card)
     {
-        var model = card?.Id;
+        var id = card?.Id;
         // An empty slot shows the Void card's title.
-        if (model is null) return MegaCrit.Sts2.Core.Models.ModelDb.Card<MegaCrit.Sts2.Core.Models.Cards.Void>().Title;
+        if (id is null) return MegaCrit.Sts2.Core.Models.ModelDb.Card<MegaCrit.Sts2.Core.Models.Cards.Void>().Title;
 
-        var template = MegaCrit.Sts2.Core.Models.ModelDb.GetByIdOrNull<MegaCrit.Sts2.Core.Models.CardModel>(model);
+        var template = MegaCrit.Sts2.Core.Models.ModelDb.GetByIdOrNull<MegaCrit.Sts2.Core.Models.CardModel>(id);
 
         // An unknown id falls back to the raw id entry.
-        var current = template?.TitleLocString.GetFormattedText() ?? model.Entry;
+        var current = template?.TitleLocString.GetFormattedText() ?? id.Entry;
 
         // Shows "+2" only for cards that can upgrade more than once. Single-upgrade cards show
         // just "+".

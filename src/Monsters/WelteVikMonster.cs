@@ -16,7 +16,7 @@ public abstract class WelteVikMonster : CustomMonsterModel
 
     protected string AssetName => Id.Entry.RemovePrefix().ToLowerInvariant();
 
-    /// the "main" state.
+    /// The sprite state shown by default, the "main" state.
     protected abstract string DefaultSpriteState { get; }
 
     protected virtual IEnumerable<string> SpriteStates => [];
